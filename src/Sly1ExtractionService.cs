@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using File_Extractor_GUI.Models;
 
 namespace File_Extractor_GUI.Services;
 

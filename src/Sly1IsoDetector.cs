@@ -80,21 +80,21 @@ public static partial class Sly1IsoDetector
             if (executable is null)
                 return Invalid("SCUS_971.98 was not found in the ISO root.");
 
-            // ExtentSector is uint and SectorSize an int, so the product is computed in 64-bit
-            // arithmetic; a sector beyond 1,048,575 would otherwise overflow a 32-bit offset
-            // (1,048,576 * 2048 = 2^31).
-            long executableOffset = executable.Value.ExtentSector * SectorSize;
+            // ExtentSector is widened to long before the multiply, so the product is computed in
+            // 64-bit arithmetic; a sector beyond 2,097,151 would otherwise wrap a 32-bit offset
+            // (2,097,152 * 2048 = 2^32).
+            long executableOffset = (long)executable.Value.ExtentSector * SectorSize;
             byte[] elfMagic = new byte[4];
             if (!await ReadExactlyAtAsync(stream, executableOffset, elfMagic, cancellationToken) ||
                 elfMagic[0] != 0x7F || elfMagic[1] != (byte)'E' || elfMagic[2] != (byte)'L' || elfMagic[3] != (byte)'F')
                 return Invalid("SCUS_971.98 is not a valid ELF executable.");
 
             return new Sly1IsoDetectionResult(
-                IsSupported: true,
+                IsValid: true,
                 Message: "Sly 1 NTSC detected.",
                 Serial: ExpectedSerial,
                 ExecutableOffset: executableOffset,
-                ExecutableSize: executable.Value.DataLength);
+                ExecutableLength: executable.Value.DataLength);
         }
         catch (OperationCanceledException)
         {

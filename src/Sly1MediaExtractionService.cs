@@ -19,7 +19,7 @@ public sealed class Sly1MediaExtractionService
     private readonly record struct DialogData(
         uint LevelId, uint Sector, uint Size, uint Identity, string Source);
 
-    private const int SectorSize = 2048;
+    private const long SectorSize = 2048;
     private const uint ElfVirtualBase = 0x00100000;
     private const uint ElfFileBase = 0x00001000;
     private const uint LevelTableVa = 0x00247AF0;
@@ -274,7 +274,7 @@ public sealed class Sly1MediaExtractionService
     private static async Task CopyIsoAsync(FileStream iso, uint sector, uint size,
         string path, CancellationToken ct)
     {
-        // sector is uint and SectorSize is int, so the product is computed as long and does not
+        // sector is uint and SectorSize is long, so the product is computed as long and does not
         // wrap. For example, 0xC8F03 * 2048 = 0x64781800.
         var bytes = await ReadAtAsync(
             iso, sector * SectorSize, checked((int)size), ct);
