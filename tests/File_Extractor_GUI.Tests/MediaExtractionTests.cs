@@ -59,7 +59,7 @@ public sealed class MediaExtractionTests
     public void DemuxPssJoinsVideoAndInterleavesTwoChannels()
     {
         // 16-bit PCM, two channels, 4-byte blocks: left 1, 2 then right -1, -2.
-        var audio = SyntheticIso.Chunk("SShd", 0x01, 44100, 2, 4).Concat(SyntheticIso.Chunk("SSbd", 8))
+        var audio = SyntheticIso.Chunk("SShd", 24, 0x01, 44100, 2, 4).Concat(SyntheticIso.Chunk("SSbd", 8))
             .Concat(new byte[] { 1, 0, 2, 0, 0xFF, 0xFF, 0xFE, 0xFF }).ToArray();
         var pss = SyntheticIso.Pss(
             SyntheticIso.Pes(0xE0, [1, 2, 3]),

@@ -103,7 +103,7 @@ internal sealed class SyntheticIso : IDisposable
         AddData(clip, 0x1100);
         AddData(clip, 0x1200);
 
-        var audio = Chunk("SShd", 0x10, 48000, 1, 16).Concat(Chunk("SSbd", 16)).Concat(Frame(0x0C, 0x21)).ToArray();
+        var audio = Chunk("SShd", 24, 0x10, 48000, 1, 16).Concat(Chunk("SSbd", 16)).Concat(Frame(0x0C, 0x21)).ToArray();
         var pss = Pss(Pes(0xE0, [9, 8, 7]), Pes(0xBD, [0, .. audio]));
         PutDescriptor(0x248490, AddData(pss), (uint)pss.Length);
 
@@ -133,15 +133,9 @@ internal sealed class SyntheticIso : IDisposable
         return frame;
     }
 
-    /// <summary>A chunk tag followed by little-endian words; "SShd" gets its size word first.</summary>
+    /// <summary>A chunk tag followed by little-endian words.</summary>
     public static byte[] Chunk(string tag, params int[] words)
-    {
-        var prefix = tag == "SShd" ? new[] { 24 } : [];
-        var bytes = Encoding.ASCII.GetBytes(tag).ToList();
-        foreach (var word in prefix.Concat(words))
-            bytes.AddRange(BitConverter.GetBytes(word));
-        return [.. bytes];
-    }
+        => [.. Encoding.ASCII.GetBytes(tag), .. words.SelectMany(BitConverter.GetBytes)];
 
     /// <summary>A PES packet with two flag bytes and one byte of header data before the payload.</summary>
     public static byte[] Pes(byte streamId, byte[] payload)
