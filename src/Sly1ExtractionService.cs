@@ -280,7 +280,15 @@ public sealed class Sly1ExtractionService
                 var length = (pair >> 13) + 3;
 
                 for (var index = 0; index < length; index++)
-                    window[writeIndex++] = window[source++ & 0x1FFF];
+                {
+                    // Positions already rewritten past ChunkSize are read from there, so a match
+                    // that crosses the window's end repeats the bytes it has just written.
+                    var position = source++ & 0x1FFF;
+                    if (position < writeIndex - ChunkSize)
+                        position += ChunkSize;
+
+                    window[writeIndex++] = window[position];
+                }
             }
 
             if (writeIndex >= ChunkSize)
