@@ -65,23 +65,23 @@ public sealed class Sly1ExtractionService
             var entry = ParseLevelEntry(tableBytes.AsSpan(index * LevelInfoSize, LevelInfoSize));
             // Sector and size are stored XORed with per-entry keys; XORing again with the same key
             // recovers the plain values.
-            var encryptedSectorLba = entry.EncryptedSector ^ entry.SectorKey;
-            var encryptedCompressedSize = entry.EncryptedSize ^ entry.SizeKey;
+            var sectorLba = entry.EncryptedSector ^ entry.SectorKey;
+            var compressedSize = entry.EncryptedSize ^ entry.SizeKey;
 
             // Zero or oversized sizes are rejected before any allocation, so a bad key cannot
             // request gigabytes.
-            if (encryptedCompressedSize is 0 or > MaximumCompressedLevelSize)
+            if (compressedSize is 0 or > MaximumCompressedLevelSize)
             {
                 throw new InvalidDataException(
-                    $"Level {index} has an invalid compressed size: {encryptedCompressedSize}.");
+                    $"Level {index} has an invalid compressed size: {compressedSize}.");
             }
 
             // The cast to long comes before the multiply so a large sector number cannot overflow
             // 32 bits, e.g. sector 2,000,000 gives offset 4,096,000,000.
-            var dataOffset = (long)encryptedSectorLba * SectorSize;
+            var dataOffset = (long)sectorLba * SectorSize;
             // Subtracting instead of adding keeps the end check free of overflow for offsets near
             // the image length.
-            if (dataOffset < 0 || dataOffset > iso.Length || encryptedCompressedSize > iso.Length - dataOffset)
+            if (dataOffset < 0 || dataOffset > iso.Length || compressedSize > iso.Length - dataOffset)
             {
                 throw new InvalidDataException($"Level {index} points outside the ISO.");
             }
@@ -97,19 +97,19 @@ public sealed class Sly1ExtractionService
                 ? $"Level_{index}"
                 : executableName);
             // Only the low 16 bits are compared, so id 3 is renamed whatever the upper bits hold.
-            var non16BitLevelId = entry.LevelId & ushort.MaxValue;
-            if (non16BitLevelId == 3)
+            var lowLevelId = entry.LevelId & ushort.MaxValue;
+            if (lowLevelId == 3)
                 name = "Paris";
 
             levels.Add(new LevelEntry(
                 entry.LevelId,
                 name,
                 dataOffset,
-                checked((int)encryptedCompressedSize)));
+                checked((int)compressedSize)));
 
             // The total is summed up front so progress can report a fixed denominator for all
             // levels.
-            totalCompressedBytes = checked(totalCompressedBytes + encryptedCompressedSize);
+            totalCompressedBytes = checked(totalCompressedBytes + compressedSize);
         }
 
         long processedBytes = 0;
