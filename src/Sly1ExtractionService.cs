@@ -275,7 +275,7 @@ public sealed class Sly1ExtractionService
                 var second = input[inputIndex++];
                 // Low 13 bits give the window position, top 3 bits give length minus 3, so lengths
                 // run 3 to 10.
-                var pair = (ushort)(value | (second << 8));
+                var pair = value | (second << 8);
                 var source = pair & 0x1FFF;
                 var length = (pair >> 13) + 3;
 
@@ -347,8 +347,8 @@ public sealed class Sly1ExtractionService
 
     private static bool IsUnsafeFileNameCharacter(char character)
     {
-        var invalid = character is '<' or '>' or ':' or '"' or '/' or '\\' or '|' or '?' or '*';
-        return invalid || char.IsControl(character);
+        return character is '<' or '>' or ':' or '"' or '/' or '\\' or '|' or '?' or '*' ||
+               char.IsControl(character);
     }
 
     private static string GetEpisodeDirectory(string worldsDirectory, uint levelId)
