@@ -86,10 +86,10 @@ public sealed class Sly1MediaExtractionService
             Music.Select(x => $"{x.Name} | MUSID 0x{x.Id:X} | sector 0x{x.Sector:X} | bytes 0x{x.Size:X}"), ct);
         // Several tracks share a MUSID (0x4C, 0x55 and 0x64 all repeat), so only the first entry
         // per id is copied. MusicMap.txt above still lists every name.
-        foreach (var id in Music.GroupBy(x => x.Id).Select(x => x.First()))
+        foreach (var track in Music.GroupBy(x => x.Id).Select(x => x.First()))
         {
-            Report($"Music / MUSID_{id.Id:X2}.mus");
-            await CopyIsoAsync(iso, id.Sector, id.Size, Path.Combine(musicDir, $"MUSID_{id.Id:X2}.mus"), ct);
+            Report($"Music / MUSID_{track.Id:X2}.mus");
+            await CopyIsoAsync(iso, track.Sector, track.Size, Path.Combine(musicDir, $"MUSID_{track.Id:X2}.mus"), ct);
             done++;
         }
 
@@ -158,17 +158,17 @@ public sealed class Sly1MediaExtractionService
             Directory.CreateDirectory(dir);
             var voice = $"VAG_{dialog.Identity:X4}_{dialog.Sector:X6}.wav";
             Report($"Worlds / {episodeName} / {name} / Dialog / {voice}");
-            var valueSize = dialog.Size;
+            var clipSize = dialog.Size;
             // A size of 0 means the length comes from the clip's own 48-byte header. The
             // big-endian word at offset 12 gives the payload length, and the header is added on
             // top. For example, 0x1000 gives 0x1030 bytes.
-            if (valueSize == 0)
+            if (clipSize == 0)
             {
                 var header = await ReadAtAsync(iso, dialog.Sector * SectorSize, 48, ct);
-                valueSize = ReadBe32(header, 12) + 48;
+                clipSize = ReadBe32(header, 12) + 48;
             }
             var clip = await ReadAtAsync(
-                iso, dialog.Sector * SectorSize, checked((int)valueSize), ct);
+                iso, dialog.Sector * SectorSize, checked((int)clipSize), ct);
             var voicePath = Path.Combine(dir, voice);
             await File.WriteAllBytesAsync(voicePath, Sly1AudioCodec.DecodeVag(clip), ct);
             // The first row for a level creates DialogMap.txt and later rows append. A rerun
@@ -180,7 +180,7 @@ public sealed class Sly1MediaExtractionService
             // reopens the file.
             await using var writer = new StreamWriter(map);
             await writer.WriteLineAsync(
-                $"{voice} | levelId 0x{dialog.LevelId:X} | identity 0x{dialog.Identity:X} | sector 0x{dialog.Sector:X} | bytes 0x{valueSize:X} | source {dialog.Source}");
+                $"{voice} | levelId 0x{dialog.LevelId:X} | identity 0x{dialog.Identity:X} | sector 0x{dialog.Sector:X} | bytes 0x{clipSize:X} | source {dialog.Source}");
             done++;
         }
 
@@ -340,10 +340,10 @@ public sealed class Sly1MediaExtractionService
         var result = new Dictionary<uint, string>();
         for (int i = 0; i < 46; i++)
         {
-            var x = table.AsSpan(i * 44, 44);
-            uint id = Le32(x, 32);
+            var entry = table.AsSpan(i * 44, 44);
+            uint id = Le32(entry, 32);
             var name = await ReadExeStringAsync(
-                iso, exe, Le32(x, 36), ct);
+                iso, exe, Le32(entry, 36), ct);
             // Blank names are skipped, and when ids repeat the first table row wins.
             if (!string.IsNullOrWhiteSpace(name) && !result.ContainsKey(id))
                 result.Add(id, Sanitize(name));
