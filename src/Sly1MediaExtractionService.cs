@@ -312,7 +312,7 @@ public sealed class Sly1MediaExtractionService
         return result;
     }
 
-    private static async Task<string> ReadExeStringAsync(FileStream iso, long exe, uint va,
+    private static async Task<string?> ReadExeStringAsync(FileStream iso, long exe, uint va,
         CancellationToken ct)
     {
         // Pointers below the ELF base, including 0, are treated as no string and return null.
